@@ -33,13 +33,13 @@ public sealed class CoreClient : IDisposable
         catch { await stream.DisposeAsync(); throw; }
     }
 
-    public async Task<JsonElement> Request(string method, string path, object body = null, CancellationToken token = default, Dictionary<string, string> headers = null)
+    public async Task<JsonElement> Request(string method, string path, object body = null, CancellationToken cancellationToken = default, Dictionary<string, string> headers = null)
     {
         using var request = new HttpRequestMessage(new HttpMethod(method), path);
         if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         if (headers != null) foreach (var x in headers) request.Headers.Add(x.Key, x.Value);
-        using HttpResponseMessage response = await httpClient.SendAsync(request, token);
-        byte[] data = await response.Content.ReadAsByteArrayAsync(token);
+        using HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken);
+        byte[] data = await response.Content.ReadAsByteArrayAsync(cancellationToken);
         // The full body is read before this check, so the 2 MiB limit (2097152 bytes) bounds what
         // is parsed, not what is received.
         if (data.Length > 2097152) throw new IOException("Core response was too large.");
