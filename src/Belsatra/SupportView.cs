@@ -158,10 +158,19 @@ public sealed class SupportView : UserControl, IDisposable
     {
         if (loading || disposeCancellation.IsCancellationRequested) return;
         loading = true;
+        await ReportFailure(async () => Show(await client.Request(StringResource275(), StringResource215(), null, disposeCancellation.Token, null)));
+        loading = false;
+    }
+
+    /// <summary>
+    /// A failed request shows its message on the message line, as in AccountView; nothing is
+    /// shown once the view is disposed.
+    /// </summary>
+    private async Task ReportFailure(Func<Task> action)
+    {
         try
         {
-            var result = await client.Request(StringResource275(), StringResource215(), null, disposeCancellation.Token, null);
-            Show(result);
+            await action();
         }
         catch (OperationCanceledException)
         {
@@ -169,10 +178,6 @@ public sealed class SupportView : UserControl, IDisposable
         catch (Exception exception)
         {
             if (!disposeCancellation.IsCancellationRequested) ShowMessage(exception.Message);
-        }
-        finally
-        {
-            loading = false;
         }
     }
 
@@ -242,7 +247,7 @@ public sealed class SupportView : UserControl, IDisposable
         ShowMessage(StringResource4());
         busyText.Text = StringResource229();
         busyText.Visibility = Visibility.Visible;
-        try
+        await ReportFailure(async () =>
         {
             // The version is read as MainWindow.ShowAbout reads it.
             var info = typeof(SupportView).Assembly;
@@ -253,19 +258,9 @@ public sealed class SupportView : UserControl, IDisposable
                 disposeCancellation.Token, null);
             input.Clear();
             await LoadAsync();
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        catch (Exception exception)
-        {
-            if (!disposeCancellation.IsCancellationRequested) ShowMessage(exception.Message);
-        }
-        finally
-        {
-            sending = false;
-            send.IsEnabled = true;
-            busyText.Visibility = Visibility.Collapsed;
-        }
+        });
+        sending = false;
+        send.IsEnabled = true;
+        busyText.Visibility = Visibility.Collapsed;
     }
 }

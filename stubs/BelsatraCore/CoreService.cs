@@ -100,13 +100,14 @@ public sealed class CoreService
     static string Digits() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
     static string Field(JsonElement body, string key) => body.ValueKind == JsonValueKind.Object && body.TryGetProperty(key, out var x) && x.ValueKind == JsonValueKind.String ? x.GetString() : "";
 
-    /// <summary>Answers one request: the status code and the JSON body, or null for an empty one.</summary>
+    /// <summary>Answers one request (target: path and query as sent): the status code and the JSON body, or null for an empty one.</summary>
     public (int, JsonNode) Handle(string method, string target, IReadOnlyDictionary<string, string> headers, byte[] content)
     {
-        string path = target.Split('?')[0];
+        // The target arrives escaped; it is split first, so an escaped '&' or '=' stays in its value.
+        string path = Uri.UnescapeDataString(target.Split('?')[0]);
         var query = new Dictionary<string, string>();
         foreach (string pair in target.Contains('?') ? target[(target.IndexOf('?') + 1)..].Split('&') : [])
-            query[pair.Split('=')[0]] = pair.Contains('=') ? pair[(pair.IndexOf('=') + 1)..] : "";
+            query[Uri.UnescapeDataString(pair.Split('=')[0])] = pair.Contains('=') ? Uri.UnescapeDataString(pair[(pair.IndexOf('=') + 1)..]) : "";
         JsonElement body = content.Length > 0 ? JsonDocument.Parse(content).RootElement : default;
         try
         {

@@ -64,7 +64,7 @@ async Task ServeHttp(NamedPipeServerStream pipe)
         byte[] body = new byte[headers.TryGetValue("Content-Length", out var length) ? int.Parse(length) : 0];
         await stream.ReadExactlyAsync(body);
         string[] parts = requestLine.Split(' ');
-        var (status, answer) = core.Handle(parts[0], Uri.UnescapeDataString(parts[1].TrimStart('/')), headers, body);
+        var (status, answer) = core.Handle(parts[0], parts[1].TrimStart('/'), headers, body);
         byte[] content = answer is null ? [] : Encoding.UTF8.GetBytes(answer.ToJsonString());
         string head = $"HTTP/1.1 {status} {(status == 200 ? "OK" : "Error")}\r\nContent-Type: application/json\r\nContent-Length: {content.Length}\r\n\r\n";
         await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
