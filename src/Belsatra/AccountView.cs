@@ -137,11 +137,11 @@ public sealed class AccountView : UserControl, IDisposable
         pollCancellation.Cancel();
     }
 
-    private static Brush Muted => (Brush)Application.Current.Resources[StringResource11()];
+    internal static Brush Muted => (Brush)Application.Current.Resources[StringResource11()];
     private static Brush Accent => (Brush)Application.Current.Resources[StringResource12()];
     private static Brush Green => new SolidColorBrush(Color.FromRgb(133, 199, 157));
 
-    private static Button Button(string path, string tooltip)
+    internal static Button Button(string path, string tooltip)
     {
         var button = new Button
         {

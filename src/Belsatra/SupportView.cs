@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using static App.Resources.StringTable;
-using Path = System.Windows.Shapes.Path;
 
 namespace Belsatra;
 
@@ -60,7 +59,6 @@ public sealed class SupportView : UserControl, IDisposable
         Interval = TimeSpan.FromSeconds(5)
     };
     private bool loading;
-    private bool sending;
     private string shown = StringResource4();
 
     public SupportView(CoreClient client, Action close)
@@ -72,24 +70,7 @@ public sealed class SupportView : UserControl, IDisposable
         var navigation = new Grid { Height = 40, Margin = new Thickness(16, 0, 16, 0) };
         navigation.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         navigation.ColumnDefinitions.Add(new ColumnDefinition());
-        var back = new Button
-        {
-            Background = Brushes.Transparent,
-            Width = 28,
-            Height = 32,
-            Padding = new Thickness(4),
-            ToolTip = StringResource213(),
-            Content = new Path
-            {
-                Data = Geometry.Parse(StringResource212()),
-                Stroke = (Brush)Application.Current.Resources[StringResource11()],
-                StrokeThickness = 1.5,
-                Width = 16,
-                Height = 16,
-                Stretch = Stretch.Uniform
-            }
-        };
-        AutomationProperties.SetName(back, StringResource213());
+        var back = AccountView.Button(StringResource212(), StringResource213());
         back.Click += (_, _) => close();
         navigation.Children.Add(back);
         var title = new TextBlock
@@ -109,7 +90,7 @@ public sealed class SupportView : UserControl, IDisposable
         {
             Text = StringResource225(),
             FontSize = 12,
-            Foreground = (Brush)Application.Current.Resources[StringResource11()],
+            Foreground = AccountView.Muted,
             Margin = new Thickness(0, 0, 0, 6)
         });
         AutomationProperties.SetName(input, StringResource225());
@@ -195,7 +176,7 @@ public sealed class SupportView : UserControl, IDisposable
             {
                 Text = StringResource223(),
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = (Brush)Application.Current.Resources[StringResource11()]
+                Foreground = AccountView.Muted
             });
         foreach (var item in items)
         {
@@ -212,7 +193,7 @@ public sealed class SupportView : UserControl, IDisposable
                     + DateTimeOffset.FromUnixTimeSeconds(JsonValues.Number(item, StringResource219())).ToLocalTime()
                         .ToString(StringResource220(), System.Globalization.CultureInfo.GetCultureInfo(StringResource24())),
                 FontSize = 11,
-                Foreground = (Brush)Application.Current.Resources[StringResource11()],
+                Foreground = AccountView.Muted,
                 HorizontalAlignment = bubble.HorizontalAlignment
             });
             bubble.Children.Add(new Border
@@ -235,14 +216,12 @@ public sealed class SupportView : UserControl, IDisposable
 
     private async Task SendAsync()
     {
-        if (sending) return;
         string text = input.Text.Trim();
         if (text.Length == 0)
         {
             ShowMessage(StringResource227());
             return;
         }
-        sending = true;
         send.IsEnabled = false;
         ShowMessage(StringResource4());
         busyText.Text = StringResource229();
@@ -259,7 +238,6 @@ public sealed class SupportView : UserControl, IDisposable
             input.Clear();
             await LoadAsync();
         });
-        sending = false;
         send.IsEnabled = true;
         busyText.Visibility = Visibility.Collapsed;
     }
