@@ -139,7 +139,11 @@ public sealed class SupportView : UserControl, IDisposable
     {
         if (loading || disposeCancellation.IsCancellationRequested) return;
         loading = true;
-        await ReportFailure(async () => Show(await client.Request(StringResource275(), StringResource215(), null, disposeCancellation.Token, null)));
+        await ReportFailure(async () =>
+        {
+            Show(await client.Request(StringResource275(), StringResource215(), null, disposeCancellation.Token, null));
+            ShowMessage(StringResource4());
+        });
         loading = false;
     }
 

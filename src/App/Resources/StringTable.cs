@@ -59,7 +59,7 @@ public static class StringTable
     public static string StringResource52() => ": ";
     public static string StringResource53() => "0.00";
     public static string StringResource54() => " ₽ / ";
-    public static string StringResource55() => " устройств";
+    public static string StringResource55() => " устр.";
     public static string StringResource56() => "plan-choice";
     public static string StringResource57() => " ";
     public static string StringResource58() => " ₽ за ";
@@ -77,7 +77,7 @@ public static class StringTable
     public static string StringResource70() => "Мы отправили код на ";
     public static string StringResource71() => ". Введите его ниже.";
     public static string StringResource72() => "Войти";
-    public static string StringResource73() => "Отправить ещё раз";
+    public static string StringResource73() => "Получить новый код";
     public static string StringResource74() => "Изменить адрес";
     public static string StringResource75() => "Все места заняты";
     public static string StringResource76() => "Удалите одно из устройств в аккаунте, чтобы добавить новое.";
@@ -171,7 +171,7 @@ public static class StringTable
     public static string StringResource173() => "0";
     public static string StringResource174() => "Без срока";
     public static string StringResource175() => "Подписка закончилась";
-    public static string StringResource176() => "Продлить подписку";
+    public static string StringResource176() => "Оформить подписку";
     public static string StringResource177() => "дней";
     public static string StringResource178() => "день";
     public static string StringResource179() => "дня";
@@ -192,7 +192,7 @@ public static class StringTable
     public static string StringResource194() => "Войдите в аккаунт.";
     public static string StringResource195() => "Неверный код.";
     public static string StringResource196() => "Срок действия кода истёк. Запросите новый код.";
-    public static string StringResource197() => "Это устройство отключено от аккаунта.";
+    public static string StringResource197() => "Это устройство заблокировано или отключено от аккаунта.";
     public static string StringResource198() => "Неверный адрес почты.";
     public static string StringResource199() => "Код привязки не найден или устарел.";
     public static string StringResource200() => "Достигнут предел устройств для подписки.";
