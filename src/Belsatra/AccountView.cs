@@ -25,14 +25,7 @@ public sealed class AccountView : UserControl, IDisposable
         HorizontalAlignment = HorizontalAlignment.Center,
         VerticalAlignment = VerticalAlignment.Center
     };
-    private readonly TextBlock message = new()
-    {
-        Foreground = new SolidColorBrush(Color.FromRgb(255, 154, 124)),
-        FontSize = 12,
-        TextWrapping = TextWrapping.Wrap,
-        Margin = new Thickness(24, 8, 24, 0),
-        Visibility = Visibility.Collapsed
-    };
+    private readonly TextBlock message = MessageLine();
     private readonly TextBlock busyText = new()
     {
         Text = StringResource2(),
@@ -140,6 +133,18 @@ public sealed class AccountView : UserControl, IDisposable
     internal static Brush Muted => (Brush)Application.Current.Resources[StringResource11()];
     private static Brush Accent => (Brush)Application.Current.Resources[StringResource12()];
     private static Brush Green => new SolidColorBrush(Color.FromRgb(133, 199, 157));
+
+    /// <summary>
+    /// The line under the navigation bar where a view shows a failed request's message.
+    /// </summary>
+    internal static TextBlock MessageLine() => new()
+    {
+        Foreground = new SolidColorBrush(Color.FromRgb(255, 154, 124)),
+        FontSize = 12,
+        TextWrapping = TextWrapping.Wrap,
+        Margin = new Thickness(24, 8, 24, 0),
+        Visibility = Visibility.Collapsed
+    };
 
     internal static Button Button(string path, string tooltip)
     {

@@ -629,15 +629,21 @@ public partial class MainWindow : Window, IDisposable
         supportView ??= new SupportView(core, CloseSupport);
         ShowContent(supportView);
     }
+    // The informational version has any text after a plus sign removed; without that attribute
+    // the assembly version's first three parts are used, for example 2.4.1.
+    internal static string? Version
+    {
+        get
+        {
+            var info = typeof(MainWindow).Assembly;
+            string? version = info.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0];
+            return version ?? info.GetName().Version?.ToString(3);
+        }
+    }
     public Task ShowAbout()
     {
         CloseContent();
-        var info = typeof(MainWindow).Assembly;
-        // The informational version has any text after a plus sign removed; without that attribute
-        // the assembly version's first three parts are used, for example 2.4.1.
-        string? version = info.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0];
-        version ??= info.GetName().Version?.ToString(3);
-        AboutVersionText.Text = StringTable.StringResource140() + version;
+        AboutVersionText.Text = StringTable.StringResource140() + Version;
         if (AboutIcon.Source == null)
         {
             string icon = Path.Combine(AppContext.BaseDirectory, StringTable.StringResource141());

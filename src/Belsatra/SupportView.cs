@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
@@ -24,14 +23,7 @@ public sealed class SupportView : UserControl, IDisposable
         VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
     };
-    private readonly TextBlock message = new()
-    {
-        Foreground = new SolidColorBrush(Color.FromRgb(255, 154, 124)),
-        FontSize = 12,
-        TextWrapping = TextWrapping.Wrap,
-        Margin = new Thickness(24, 8, 24, 0),
-        Visibility = Visibility.Collapsed
-    };
+    private readonly TextBlock message = AccountView.MessageLine();
     private readonly TextBlock busyText = new()
     {
         Margin = new Thickness(26, 8, 26, 0),
@@ -232,12 +224,9 @@ public sealed class SupportView : UserControl, IDisposable
         busyText.Visibility = Visibility.Visible;
         await ReportFailure(async () =>
         {
-            // The version is read as MainWindow.ShowAbout reads it.
-            var info = typeof(SupportView).Assembly;
-            string? version = info.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0];
-            version ??= info.GetName().Version?.ToString(3);
+            // The version is the one the About box shows.
             await client.Request(StringResource285(), StringResource215(),
-                new Dictionary<string, string> { [StringResource217()] = text, [StringResource224()] = version ?? StringResource4() },
+                new Dictionary<string, string> { [StringResource217()] = text, [StringResource224()] = MainWindow.Version ?? StringResource4() },
                 disposeCancellation.Token, null);
             input.Clear();
             await LoadAsync();
