@@ -432,8 +432,8 @@ public partial class MainWindow : Window, IDisposable
             ChannelList.SelectedIndex == selectedChannel)
             return;
         selectedChannel = ChannelList.SelectedIndex;
-        try { await core.Request(StringTable.StringResource285(), StringTable.StringResource337(), cancellationToken: shutdown.Token); }
-        catch (Exception error) { ShowFailure(error.Message); }
+        connectTask = ConnectAsync();
+        await connectTask;
     }
     async void ChannelList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
