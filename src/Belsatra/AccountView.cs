@@ -600,7 +600,7 @@ public sealed class AccountView : UserControl, IDisposable
             throw new InvalidOperationException(StringResource365());
         long generation = pageGeneration;
         var response = await client.Request(StringResource285(), StringResource366(),
-            new EmailBody<string>(email), pollCancellation.Token, null);
+            new { email }, pollCancellation.Token, null);
         if (generation == pageGeneration)
             ShowCodeEntry(email, JsonValues.Text(response, StringResource367()));
     }
@@ -614,7 +614,7 @@ public sealed class AccountView : UserControl, IDisposable
         };
         if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
         await client.Request(StringResource285(), StringResource369(),
-            new FolderBody<string>(dialog.FolderName), pollCancellation.Token, null);
+            new { folder = dialog.FolderName }, pollCancellation.Token, null);
         await LoadPageAsync(StringResource3());
     }
 
@@ -644,7 +644,7 @@ public sealed class AccountView : UserControl, IDisposable
             throw new InvalidOperationException(StringResource370());
         long generation = pageGeneration;
         await client.Request(StringResource285(), StringResource371(),
-            new RegisterBody<string, string, string, string>(challenge, codeBox.Text, Environment.MachineName, StringResource287()),
+            new { challenge, code = codeBox.Text, name = Environment.MachineName, platform = StringResource287() },
             pollCancellation.Token, null);
         // The box is cleared even when the page has already changed, so the typed code does not
         // linger in the control.
@@ -657,7 +657,7 @@ public sealed class AccountView : UserControl, IDisposable
     {
         long generation = pageGeneration;
         var response = await client.Request(StringResource285(), StringResource366(),
-            new EmailBody<string>(email), pollCancellation.Token, null);
+            new { email }, pollCancellation.Token, null);
         if (generation == pageGeneration)
             ShowCodeEntry(email, JsonValues.Text(response, StringResource367()));
     }
@@ -674,7 +674,7 @@ public sealed class AccountView : UserControl, IDisposable
         long generation = ++pageGeneration;
         CancellationToken cancellation = pollCancellation.Token;
         var response = await client.Request(StringResource285(), StringResource286(),
-            new DeviceBody<string, string>(Environment.MachineName, StringResource287()), cancellation, null);
+            new { name = Environment.MachineName, platform = StringResource287() }, cancellation, null);
         if (generation != pageGeneration) return;
         string id = JsonValues.Text(response, StringResource46());
         string secret = JsonValues.Text(response, StringResource288());
@@ -773,7 +773,7 @@ public sealed class AccountView : UserControl, IDisposable
             throw new InvalidOperationException(StringResource372());
         long generation = pageGeneration;
         var activation = await client.Request(StringResource285(), StringResource373(),
-            new PinBody<string>(pinBox.Text), pollCancellation.Token, null);
+            new { pin = pinBox.Text }, pollCancellation.Token, null);
         if (generation != pageGeneration) return;
         // Activation goes ahead only if the response has the expected status and a non-empty value
         // for the second field. That value is sent back in ActivateAsync.
@@ -795,7 +795,7 @@ public sealed class AccountView : UserControl, IDisposable
     {
         long generation = pageGeneration;
         await client.Request(StringResource285(), StringResource381(),
-            new ActivationBody<string, string>(pin, JsonValues.Text(activation, StringResource375())),
+            new { pin, token = JsonValues.Text(activation, StringResource375()) },
             pollCancellation.Token, null);
         if (generation == pageGeneration)
             await LoadPageAsync(StringResource3());
