@@ -65,19 +65,19 @@ static class IconCatalog
 
         if (design is not null)
         {
-            var iconDatum = svgDesigns.RootElement;
+            var catalog = svgDesigns.RootElement;
             // GetProperty throws KeyNotFoundException if a mapped design name is absent from the
             // catalog, so every name in the table above must exist in the resource.
-            var svgDesign = iconDatum.GetProperty(StringTable.StringResource159()).GetProperty(design);
+            var svgDesign = catalog.GetProperty(StringTable.StringResource159()).GetProperty(design);
 
             // Each design is stored as an array of path fragments. They are joined with a
             // separator into one path-data string.
-            var datum = string.Join(StringTable.StringResource57(), svgDesign.EnumerateArray().Select(x => x.GetString()));
+            var pathData = string.Join(StringTable.StringResource57(), svgDesign.EnumerateArray().Select(x => x.GetString()));
             double size = 24;
             // The stroke thickness is shared by all catalog designs and read on every call. Inline
             // icons use a fixed 1.3 instead.
-            double strokeThickness = (double)iconDatum.GetProperty(StringTable.StringResource160()).GetDouble();
-            return CreateSvgIcon(datum, size, strokeThickness);
+            double strokeThickness = (double)catalog.GetProperty(StringTable.StringResource160()).GetDouble();
+            return CreateSvgIcon(pathData, size, strokeThickness);
         }
 
         var icon = key switch

@@ -33,11 +33,11 @@ public sealed class AccountView : UserControl, IDisposable
         Visibility = Visibility.Collapsed
     };
     private readonly Button refresh;
-    private readonly Button forward;
+    private readonly Button deleteAccount;
     private readonly Button back;
     private CancellationTokenSource pollCancellation = new();
     private readonly CancellationTokenSource disposeCancellation = new();
-    private readonly DispatcherTimer reconnectTimer = new()
+    private readonly DispatcherTimer pollTimer = new()
     {
         Interval = TimeSpan.FromSeconds(3)
     };
@@ -48,7 +48,7 @@ public sealed class AccountView : UserControl, IDisposable
     private string currentPage = StringResource3();
     private string selectedPlan = StringResource4();
     private bool busy;
-    private bool connectionCheckRunning;
+    private bool polling;
     private readonly Action openSupport;
     private readonly Func<string, string, string, Task<bool>> confirm;
     private bool loaded;
@@ -86,15 +86,15 @@ public sealed class AccountView : UserControl, IDisposable
         DockPanel.SetDock(navigation, Dock.Top);
         root.Children.Add(navigation);
 
-        var navigation2 = new DockPanel { Margin = new Thickness(26, 12, 26, 12), LastChildFill = false };
+        var footer = new DockPanel { Margin = new Thickness(26, 12, 26, 12), LastChildFill = false };
         var supportButton = NavigationButton(StringResource9(), () => LoadPageAsync(StringResource86()));
         DockPanel.SetDock(supportButton, Dock.Left);
-        navigation2.Children.Add(supportButton);
-        forward = NavigationButton(StringResource10(), DeleteAccountAsync);
-        DockPanel.SetDock(forward, Dock.Right);
-        navigation2.Children.Add(forward);
-        DockPanel.SetDock(navigation2, Dock.Bottom);
-        root.Children.Add(navigation2);
+        footer.Children.Add(supportButton);
+        deleteAccount = NavigationButton(StringResource10(), DeleteAccountAsync);
+        DockPanel.SetDock(deleteAccount, Dock.Right);
+        footer.Children.Add(deleteAccount);
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(footer);
         DockPanel.SetDock(busyText, Dock.Top);
         root.Children.Add(busyText);
         DockPanel.SetDock(message, Dock.Top);
@@ -117,15 +117,15 @@ public sealed class AccountView : UserControl, IDisposable
                 await LoadPageAsync(initialPage);
             }
             if (IsLoaded && !disposeCancellation.IsCancellationRequested)
-                reconnectTimer.Start();
+                pollTimer.Start();
         };
-        Unloaded += (_, _) => reconnectTimer.Stop();
-        reconnectTimer.Tick += async (_, _) => await PollAsync();
+        Unloaded += (_, _) => pollTimer.Stop();
+        pollTimer.Tick += async (_, _) => await PollAsync();
     }
 
     public void Dispose()
     {
-        reconnectTimer.Stop();
+        pollTimer.Stop();
         disposeCancellation.Cancel();
         pollCancellation.Cancel();
     }
@@ -322,7 +322,7 @@ public sealed class AccountView : UserControl, IDisposable
             account = await client.Request(StringResource275(), StringResource276(), null, cancellation, null);
             // The delete-account button depends only on the account flag, so it is updated before
             // the staleness check and still tracks the latest status even when this load is stale.
-            forward.Visibility = JsonValues.Flag(account, StringResource109()) ? Visibility.Visible : Visibility.Collapsed;
+            deleteAccount.Visibility = JsonValues.Flag(account, StringResource109()) ? Visibility.Visible : Visibility.Collapsed;
             if (generation != pageGeneration) return;
             if (page == StringResource86())
             {
@@ -392,9 +392,9 @@ public sealed class AccountView : UserControl, IDisposable
         // A poll is skipped while one is in flight, while a user action is busy, or after dispose.
         // Otherwise the 3-second timer could overlap a request that takes up to 2 seconds, or
         // reload the page under a running action.
-        if (connectionCheckRunning || busy || disposeCancellation.IsCancellationRequested)
+        if (polling || busy || disposeCancellation.IsCancellationRequested)
             return;
-        connectionCheckRunning = true;
+        polling = true;
         try
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(disposeCancellation.Token);
@@ -421,7 +421,7 @@ public sealed class AccountView : UserControl, IDisposable
         }
         finally
         {
-            connectionCheckRunning = false;
+            polling = false;
         }
     }
 

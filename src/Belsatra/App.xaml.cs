@@ -50,7 +50,7 @@ public class App : Application
         WindowHelpers.RefreshIfFileChanged(iconPath); normalIcon = File.Exists(iconPath) ? new(iconPath) : (Drawing.Icon)Drawing.SystemIcons.Application.Clone();
         updateIcon = WindowHelpers.CreateBadgedIcon(normalIcon);
         trayIcon = new() { Text = StringTable.StringResource97(), Icon = normalIcon, Visible = true };
-        trayIcon.MouseClick += IconEvent;
+        trayIcon.MouseClick += TrayIcon_MouseClick;
         mainWindow.Show();
         try
         {
@@ -79,12 +79,12 @@ public class App : Application
         }
     }
     private void Reveal() => mainWindow?.Reveal();
-    private void IconEvent(object? sender, Forms.MouseEventArgs e)
+    private void TrayIcon_MouseClick(object? sender, Forms.MouseEventArgs e)
     {
         if (e.Button == Forms.MouseButtons.Left) Dispatcher.BeginInvoke(Reveal);
-        if (e.Button == Forms.MouseButtons.Right) Dispatcher.BeginInvoke(Menu);
+        if (e.Button == Forms.MouseButtons.Right) Dispatcher.BeginInvoke(ShowTrayMenu);
     }
-    private void Menu()
+    private void ShowTrayMenu()
     {
         if (mainWindow is null || exiting) return; if (trayMenu is not null) trayMenu.IsOpen = false;
         trayMenu = new() { Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint };

@@ -683,11 +683,11 @@ public partial class MainWindow : Window, IDisposable
         pendingConfirm = new(TaskCreationOptions.RunContinuationsAsynchronously);
         ConfirmText.Text = title;
         ConfirmDetailText.Text = message;
-        ConfirmYesButton.Content = StringTable.StringResource130();
-        ConfirmNoButton.Content = action;
+        ConfirmCancelButton.Content = StringTable.StringResource130();
+        ConfirmAcceptButton.Content = action;
         ConfirmOverlay.Visibility = Visibility.Visible;
         MainScroll.IsEnabled = ContentHost.IsEnabled = false;
-        ConfirmYesButton.Focus();
+        ConfirmCancelButton.Focus();
         return pendingConfirm.Task;
     }
     void CompleteConfirm(bool confirmed)
