@@ -76,7 +76,7 @@ static class IconCatalog
             double size = 24;
             // The stroke thickness is shared by all catalog designs and read on every call. Inline
             // icons use a fixed 1.3 instead.
-            double strokeThickness = (double)catalog.GetProperty(StringTable.StringResource160()).GetDouble();
+            double strokeThickness = catalog.GetProperty(StringTable.StringResource160()).GetDouble();
             return CreateSvgIcon(pathData, size, strokeThickness);
         }
 

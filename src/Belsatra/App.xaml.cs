@@ -145,8 +145,7 @@ public class App : Application
         mainWindow?.Dispose(); trayIcon?.Dispose(); core?.Dispose();
         try
         {
-            Process? child = coreHost;
-            if (child is not null && !child.HasExited) coreHost!.Kill();
+            if (coreHost is not null && !coreHost.HasExited) coreHost.Kill();
         }
         catch (InvalidOperationException) { }
         Shutdown();
@@ -161,8 +160,7 @@ public class App : Application
         core?.Dispose();
         try
         {
-            Process? child = coreHost;
-            if (child is not null && !child.HasExited) coreHost!.Kill();
+            if (coreHost is not null && !coreHost.HasExited) coreHost.Kill();
         }
         catch (InvalidOperationException) { }
         Shutdown();

@@ -14,8 +14,7 @@ public sealed class CoreClient : IDisposable
 
     public CoreClient()
     {
-        string account = WindowsIdentity.GetCurrent().User?.Value ?? throw new InvalidOperationException("Windows user identity is unavailable.");
-        userSid = account;
+        userSid = WindowsIdentity.GetCurrent().User?.Value ?? throw new InvalidOperationException("Windows user identity is unavailable.");
         // Every HTTP connection is routed to the named pipe, so the host in BaseAddress is only a
         // placeholder and no proxy may intercept it.
         var handler = new SocketsHttpHandler { UseProxy = false, ConnectCallback = ConnectToCore };

@@ -154,8 +154,7 @@ public partial class MainWindow : Window, IDisposable
             // While an update is being installed the account request is skipped for this tick.
             if (UpdateSection.Installing)
                 return;
-            var accountState = await core.Request(StringTable.StringResource275(), StringTable.StringResource276(), cancellationToken: cancel.Token);
-            account = accountState;
+            account = await core.Request(StringTable.StringResource275(), StringTable.StringResource276(), cancellationToken: cancel.Token);
             UpdateSection.SetSignedIn(JsonValues.Flag(account, StringTable.StringResource109()));
             ((App)Application.Current).PresentUpdate(HasUpdate);
             UpdatePowerButton();
@@ -275,7 +274,7 @@ public partial class MainWindow : Window, IDisposable
         // a stop.
         if (connecting || JsonValues.Flag(status, StringTable.StringResource111()) || stopFailed)
         {
-            await StopAsync();
+            await StopVpn();
             return;
         }
         // The connect task is stored so that a stop can wait for it to finish.
@@ -326,8 +325,6 @@ public partial class MainWindow : Window, IDisposable
             }
         }
     }
-
-    Task StopAsync() => StopVpn();
 
     public async Task<bool> StopVpn()
     {
@@ -519,7 +516,7 @@ public partial class MainWindow : Window, IDisposable
     void SettingsButton_Click(object sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu();
-        menu.Items.Add(CreateMenuItem(StringTable.StringResource95(), StopAsync));
+        menu.Items.Add(CreateMenuItem(StringTable.StringResource95(), StopVpn));
         menu.Items.Add(new Separator());
         var enabledItem = new MenuItem
         {
@@ -635,9 +632,9 @@ public partial class MainWindow : Window, IDisposable
     {
         get
         {
-            var info = typeof(MainWindow).Assembly;
-            string? version = info.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0];
-            return version ?? info.GetName().Version?.ToString(3);
+            var assembly = typeof(MainWindow).Assembly;
+            string? version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0];
+            return version ?? assembly.GetName().Version?.ToString(3);
         }
     }
     public Task ShowAbout()

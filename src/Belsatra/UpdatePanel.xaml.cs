@@ -170,7 +170,7 @@ public partial class UpdatePanel : UserControl
             return;
         }
         InstallReported = true;
-        Dispatcher.BeginInvoke((Action)OnInstalling, DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(OnInstalling, DispatcherPriority.Background);
     }
 
     private async void OfferClick(object sender, RoutedEventArgs args)
