@@ -15,7 +15,7 @@ internal static class SystemSetup
     /// Runs only until a decision is recorded; an existing Belsatra data folder counts as a prior
     /// install, which keeps startup off unless it is already enabled.
     /// </summary>
-    public static void ApplyFirstRun() { using var state = Registry.CurrentUser.CreateSubKey(StateKey); if (state.GetValue("StartupDecisionMade") != null) return; bool existingPreview = Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Belsatra")); SetEnabled(Enabled || !existingPreview); }
+    public static void ApplyFirstRun() { using var state = Registry.CurrentUser.CreateSubKey(StateKey); if (state.GetValue("StartupDecisionMade") != null) return; bool priorInstall = Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Belsatra")); SetEnabled(Enabled || !priorInstall); }
     public static bool SuggestionHandled { get { using var state = Registry.CurrentUser.OpenSubKey(StateKey); object value = state?.GetValue("StartupSuggestionHandled"); return value is int done && done == 1; } }
     public static void MarkSuggestionHandled() { using var state = Registry.CurrentUser.CreateSubKey(StateKey); state.SetValue("StartupSuggestionHandled", 1); }
     /// <summary>
